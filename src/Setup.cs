@@ -120,7 +120,7 @@ internal static class Setup
             // The comparison ignores case because Windows paths are case-insensitive. A null
             // oldRoot counts as a change.
             bool changingDirectory = !string.Equals(oldRoot, root, StringComparison.OrdinalIgnoreCase);
-            if (!changingDirectory && (File.Exists(Path.Combine(root, "KKInternal.ps1")) ||
+            if (changingDirectory && (File.Exists(Path.Combine(root, "KKInternal.ps1")) ||
                 File.Exists(Path.Combine(root, "Uninstall.exe"))))
                 throw new InvalidOperationException("该目录有同名文件，请另选目录。");
 
