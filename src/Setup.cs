@@ -27,11 +27,12 @@ internal static class Setup
     }
 
     /// <summary>
-    /// A null or empty root means nothing is recorded, so there is nothing to remove.
+    /// A null or empty root means nothing is recorded, and a missing folder has nothing left, so
+    /// there is nothing to remove.
     /// </summary>
     static void RemoveFiles(string root)
     {
-        if (string.IsNullOrEmpty(root)) return;
+        if (string.IsNullOrEmpty(root) || !Directory.Exists(root)) return;
         File.Delete(Path.Combine(root, "KKInternal.ps1"));
         File.Delete(Path.Combine(root, "Uninstall.exe"));
         // The folder is deleted only when nothing else is left in it, so other files in it
@@ -92,7 +93,7 @@ internal static class Setup
             if (args.Length == 1 && args[0] == "/uninstall")
             {
                 // The Start menu folder is removed only when this shortcut was its last entry.
-                File.Delete(Path.Combine(Menu, App + ".lnk"));
+                if (Directory.Exists(Menu)) File.Delete(Path.Combine(Menu, App + ".lnk"));
                 if (Directory.Exists(Menu) && Directory.GetFileSystemEntries(Menu).Length == 0)
                     Directory.Delete(Menu);
                 File.Delete(DesktopLink);
