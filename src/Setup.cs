@@ -16,7 +16,7 @@ internal static class Setup
     static readonly string Menu = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.Programs), "KKComputeInternal");
     static readonly string DesktopLink = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "DRAVOLIN 算力出租（内测）.lnk");
+        Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), App + ".lnk");
     const string App = "DRAVOLIN 算力出租（内测）";
     const string Key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\KKComputeInternal";
 
