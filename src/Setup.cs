@@ -1,10 +1,8 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using Microsoft.CSharp.RuntimeBinder;
 using System.Windows.Forms;
 using System.Drawing;
 
